@@ -79,7 +79,7 @@ public sealed class Host
             case "load": Load(Find(arg)); Frame(); break;
             case "leave": var left = players.First(p => p.NickName == arg); players.Remove(left); PhotonNetwork.CurrentRoom.RemovePlayer(left); Frame(); break;
             case "die": Find(arg).data.dead = true; Frame(); break;
-            case "remove": foreach (var pair in Bugfix.AllAttachedBugs.Where(p => p.Value == Find(arg)).ToList()) UnityEngine.Object.Destroy(pair.Key.gameObject); Frame(); break;
+            case "remove": var bitten = Find(arg); foreach (var pair in Bugfix.AllAttachedBugs.Where(p => p.Value == bitten).ToList()) UnityEngine.Object.Destroy(pair.Key.gameObject); Frame(); break;
             case "room": PhotonNetwork.LeaveRoom(); Enter("room " + (Time.frameCount + 1)); Frame(); break;
             case "pause": GUIManager.InPauseMenu = !GUIManager.InPauseMenu; Frame(); break;
             case "window": GUIManager.instance.windowBlockingInput = !GUIManager.instance.windowBlockingInput; Frame(); break;

@@ -169,20 +169,18 @@ namespace UnityEngine
     public enum SpriteMeshType { FullRect }
     public enum RenderMode { ScreenSpaceOverlay }
     public class Texture : Object { }
+    // Nothing is rendered, so pixels and sprite geometry are taken and not kept.
     public class Texture2D : Texture
     {
-        public readonly int width, height; Color32[] pixels;
         public TextureWrapMode wrapMode; public FilterMode filterMode;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) pixels = null; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
+        public void SetPixels32(Color32[] colors) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
     public class Material : Object { public Texture mainTexture; }
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Vector4 border { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => new Sprite { texture = texture, border = border };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => new Sprite();
     }
     public class Canvas : Behaviour { public RenderMode renderMode; public int sortingOrder; }
 }
