@@ -95,15 +95,14 @@ internal sealed class TickPanel
     private static int Rank(TMP_FontAsset value)
     {
         if(value==null)return 0; string name=value.name.Replace(" ","").Replace("-","").ToLowerInvariant();
-        var fonts=value.faceInfo;
-        if((fonts.familyName??"").Replace(" ","").ToLowerInvariant()=="notosanssc"&&(value.faceInfo.styleName??"").ToLowerInvariant()=="bold")return 3;
+        if((value.faceInfo.familyName??"").Replace(" ","").ToLowerInvariant()=="notosanssc"&&(value.faceInfo.styleName??"").ToLowerInvariant()=="bold")return 3;
         return name=="notosansscboldsdf"?2:0;
     }
     private bool Ensure()
     {
         // Nothing is built until a font exists. After the first build, root is non-null and Ensure
         // returns at once.
-        TMP_FontAsset loaded=Font(); if(loaded==null)return false; if(root!=null)return true;
+        if(Font()==null)return false; if(root!=null)return true;
         root=new GameObject("TickSpawner_UI",typeof(RectTransform),typeof(Canvas),typeof(CanvasScaler)); root.transform.SetParent(this.parent,false);
         var canvas=root.GetComponent<Canvas>(); canvas.renderMode=RenderMode.ScreenSpaceOverlay; canvas.sortingOrder=30100;
         var scaler=root.GetComponent<CanvasScaler>(); scaler.uiScaleMode=CanvasScaler.ScaleMode.ScaleWithScreenSize; scaler.referenceResolution=new Vector2(1920,1080); scaler.matchWidthOrHeight=.5f;
