@@ -129,8 +129,8 @@ internal sealed class TickPanel
         for(int i=0;i<rows.Count;i++)
         {
             bool show=i<visible; rows[i].gameObject.SetActive(show); if(!show)continue;
-            int index=page+i; bool token=targets.Count>0&&index==selected; rows[i].text=targets.Count==0?"暂无已加载的存活角色":(token?"▶  ":"     ")+TickSpawnService.Name(targets[index])+(targets[index]==Character.localCharacter?"（自己）":"")+"    蜱虫 "+TickSpawnService.Count(targets[index])+"只";
-            rows[i].color=token?Color.white:new Color(1,1,1,.6f); ApplyFont(rows[i]);
+            int index=page+i; bool chosen=targets.Count>0&&index==selected; rows[i].text=targets.Count==0?"暂无已加载的存活角色":(chosen?"▶  ":"     ")+TickSpawnService.Name(targets[index])+(targets[index]==Character.localCharacter?"（自己）":"")+"    蜱虫 "+TickSpawnService.Count(targets[index])+"只";
+            rows[i].color=chosen?Color.white:new Color(1,1,1,.6f); ApplyFont(rows[i]);
         }
         // The footer sits just under the last visible row and shows a 1-based position.
         footer.rectTransform.anchoredPosition=new Vector2(24,-112-visible*36); footer.text=targets.Count==0?"存活角色加载后会自动列出":("本机每人最多1只 · "+(selected+1)+" / "+targets.Count);
@@ -288,17 +288,17 @@ internal sealed partial class TickSpawnService
         try
         {
             spawned=PhotonNetwork.Instantiate("BugfixOnYou",Vector3.zero,Quaternion.identity);
-            var bug=spawned==null?null:spawned.GetComponent<Bugfix>(); var view2=spawned==null?null:spawned.GetComponent<PhotonView>();
+            var bug=spawned==null?null:spawned.GetComponent<Bugfix>(); var tickView=spawned==null?null:spawned.GetComponent<PhotonView>();
             // The spawned object must carry a Bugfix observed by a synchronized PhotonView that
             // this client owns; otherwise the exception path destroys it.
-            if(bug==null||view2==null||!view2.IsMine||view2.Synchronization==ViewSynchronization.Off||view2.ObservedComponents==null||!view2.ObservedComponents.Contains(bug))throw new InvalidOperationException("原生蜱虫或Photon同步组件未就绪");
+            if(bug==null||tickView==null||!tickView.IsMine||tickView.Synchronization==ViewSynchronization.Off||tickView.ObservedComponents==null||!tickView.ObservedComponents.Contains(bug))throw new InvalidOperationException("原生蜱虫或Photon同步组件未就绪");
             // The target is checked again, because the room or target may have changed during
             // Instantiate.
             if(!ReferenceEquals(room,PhotonNetwork.CurrentRoom)||!Eligible(target)||target.photonView.ViewID!=view)throw new InvalidOperationException("生成期间目标已失效");
             // Clearing Creating hands the record to Poll, which confirms it or times it out after
             // 4 seconds.
             bug.AttachBug(view);record.Bug=bug;record.Object=spawned;record.Creating=false;
-            log("spawn_requested target_actor="+target.photonView.OwnerActorNr+" target_view="+view+" tick_view="+view2.ViewID+" is_host="+PhotonNetwork.IsMasterClient+" observed_bugfix=true");
+            log("spawn_requested target_actor="+target.photonView.OwnerActorNr+" target_view="+view+" tick_view="+tickView.ViewID+" is_host="+PhotonNetwork.IsMasterClient+" observed_bugfix=true");
             notice("正在给 "+Name(target)+" 生成蜱虫…");return true;
         }
         catch(Exception exception)
