@@ -162,7 +162,7 @@ internal sealed class TickPanel
 /// The soft dependency orders loading after the other add-on when it is present, without requiring
 /// it.
 /// </summary>
-[BepInEx.BepInPlugin("local.peak.tickspawner","Tick Spawner","0.1.7"),BepInDependency("local.peak.huntmod",BepInDependency.DependencyFlags.SoftDependency)]
+[BepInPlugin("local.peak.tickspawner","Tick Spawner","0.1.7"),BepInDependency("local.peak.huntmod",BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class TickSpawnerPlugin : BaseUnityPlugin
 {
     internal static TickSpawnerPlugin Instance; internal bool PanelOpen;
